@@ -238,7 +238,7 @@ namespace SyvaBex.Cloud.REST
             var i = type.LastIndexOf('.');
             if (i > 0)
             {
-                type = type.Substring(i + 1);
+                type = type.Substring(i + 1).Replace("Int32", "int").Replace("Boolean", "bool");
             }
             if ((value.GetType() == typeof(int)) ||
                 (value.GetType() == typeof(bool)) ||
