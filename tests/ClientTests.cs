@@ -67,6 +67,9 @@ namespace SyvaBex.Cloud.REST.Tests
             Assert.False(category.SetValue(2));
             Assert.True(category.SetValue("Fruit"));
             Assert.Equal("Fruit", category.StringValue);
+
+            Assert.True(client.Authorize("clerk", "counter"));
+            Assert.Equal(new[] { "Products" }, client.GetVisibleFunctions().Select(f => f.Name));
         }
 
         [Fact]

@@ -787,6 +787,7 @@ namespace SyvaBex.Cloud.REST
             {
                 _userName = _password = "";
                 CurrentDatabase = CurrentStation = "";
+                _dictAllFunctions = _dictVisibleFunctions = null;
                 ClearLastError();
                 var url = SyvaBexCloudClient.URLBase + "Authorization2";
 

@@ -60,7 +60,7 @@ namespace SyvaBex.Cloud.REST.Stub
             }
             else if (call == "Export")
             {
-                reply = Export(query["functionName"], ParseFilter(context.Request.QueryString.Value));
+                reply = Export(query["functionName"], ParseFilter(context.Request.QueryString.Value), tokens[query["securityToken"]]);
             }
             else if (call == "IsStationOnline")
             {
@@ -132,7 +132,7 @@ namespace SyvaBex.Cloud.REST.Stub
             return filter;
         }
 
-        static string Export(string functionName, Dictionary<string, string> filter)
+        static string Export(string functionName, Dictionary<string, string> filter, string user)
         {
             if (functionName == "EnumStations")
             {
@@ -141,6 +141,8 @@ namespace SyvaBex.Cloud.REST.Stub
             if (functionName == "EnumAllFunctions" || functionName == "EnumFunctions")
             {
                 var functions = ReadTable(Path.Combine(DataFolder, "functions.tsv"));
+                // A function with users in its Users column is listed for those users alone
+                functions = functions.Where(r => r == functions[0] || r[5] == "" || r[5].Split(',').Contains(user)).ToList();
                 if (functionName == "EnumFunctions")
                 {
                     functions = functions.Where(r => r == functions[0] || r[4] == "True").ToList();
