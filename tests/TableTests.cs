@@ -57,6 +57,7 @@ namespace SyvaBex.Cloud.REST.Tests
             Assert.Equal("5", t["Qty", 0].FormatValue("0.00"));
             Assert.Equal("Apple", t["Name", 0].FormatValue("0.00"));
             Assert.Equal("True", t["Active", 0].FormatValue(null));
+            Assert.Equal(DateTime.MinValue, Table.Parse("Short", "#H\tCreated(datetime)\nR\n")["Created", 0].Value);
         }
 
         [Fact]

@@ -354,6 +354,10 @@ namespace SyvaBex.Cloud.REST
                     }
                     return bool.Parse(this.StringValue);
                 case "datetime":
+                    if (string.IsNullOrEmpty(this.StringValue))
+                    {
+                        return DateTime.MinValue;
+                    }
 					return DateTime.ParseExact(this.StringValue, "yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
             }
             return null;
@@ -453,7 +457,7 @@ namespace SyvaBex.Cloud.REST
                         {
                             return false;
                         }
-                        this.StringValue = ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                        this.StringValue = ((DateTime)value).ToString("yyyy/MM/dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
                     }
                     return true;
             }
