@@ -501,7 +501,7 @@ namespace SyvaBex.Cloud.REST
                 var e = new LastError();
                 if (string.IsNullOrEmpty(result))
                 {
-                    e.ErrorCode = 1;
+                    e.ErrorCode = (int)CloudResultCode.UnknownError;
                     e.ErrorMessage = "Unknown error";
                     return e;
                 }
@@ -528,12 +528,12 @@ namespace SyvaBex.Cloud.REST
                                 }
                                 else
                                 {
-                                    e.ErrorCode = 1;
+                                    e.ErrorCode = (int)CloudResultCode.UnknownError;
                                 }
                             }
                             else
                             {
-                                e.ErrorCode = 1;
+                                e.ErrorCode = (int)CloudResultCode.UnknownError;
                             }
                         }
                         else if (k == 1)
@@ -550,7 +550,7 @@ namespace SyvaBex.Cloud.REST
                 return e;
             }
             catch {
-                return new LastError { ErrorCode = 1, ErrorMessage = "" };
+                return new LastError { ErrorCode = (int)CloudResultCode.UnknownError, ErrorMessage = "" };
             }
         }
     }
@@ -614,13 +614,13 @@ namespace SyvaBex.Cloud.REST
                 OnURLEvent(new URLEventArgs(url));
                 var req = WebRequest.Create(url);
                 req.Method = "GET";
-                var secondsTimeout = DownloadTimeoutSeconds * 100;
+                var waitsLeft = DownloadTimeoutSeconds * 100;
                 var task = req.GetResponseAsync();
                 // Simple way to do a timeout, but will not cause download operation to actually stop      
                 while (!task.IsCompleted)
                 {
                     task.Wait(10);
-                    if (--secondsTimeout <= 0)
+                    if (--waitsLeft <= 0)
                     {
                         throw new TimeoutException();
                     }
@@ -676,13 +676,13 @@ namespace SyvaBex.Cloud.REST
                     var encodedString = Encoding.UTF8.GetBytes(userName + ":" + password);
                     req.Headers["Authorization"] = "Basic " + Convert.ToBase64String(encodedString);
                 }
-                var secondsTimeout = DownloadTimeoutSeconds * 100;
+                var waitsLeft = DownloadTimeoutSeconds * 100;
                 var task = req.GetResponseAsync();
                 // Simple way to do a timeout, but will not cause download operation to actually stop      
                 while (!task.IsCompleted)
                 {
                     task.Wait(10);
-                    if (--secondsTimeout <= 0)
+                    if (--waitsLeft <= 0)
                     {
                         throw new TimeoutException();
                     }
@@ -861,8 +861,7 @@ namespace SyvaBex.Cloud.REST
         {
             ClearLastError();
             var url = GetProductImageUrl(station, database, productID, imageIndex);
-            var data = DownloadDataSync(url);
-            return data;
+            return DownloadDataSync(url);
         }
 
         public string GetCategoryImageUrl(string station, string database, string category)
@@ -877,8 +876,7 @@ namespace SyvaBex.Cloud.REST
         {
             ClearLastError();
             var url = GetCategoryImageUrl(station, database, category);
-            var data = DownloadDataSync(url);
-            return data;
+            return DownloadDataSync(url);
         }
 
 
@@ -894,8 +892,7 @@ namespace SyvaBex.Cloud.REST
         {
             ClearLastError();
             var url = GetPDFUrl(station, database, documentID);
-            var data = DownloadDataSync(url);
-            return data;
+            return DownloadDataSync(url);
         }
 
         public byte[] DownloadPDFData(int documentID)
@@ -915,8 +912,8 @@ namespace SyvaBex.Cloud.REST
             {
                 var url = SyvaBexCloudClient.URLBase + "IsStationOnline?securityToken=" + UrlEncode(this.Token) +
                                 "&station=" + UrlEncode(station);
-                var f = DownloadDataSyncUTF8(url);
-                return (f.ToLower() == "true");
+                var reply = DownloadDataSyncUTF8(url);
+                return (reply.ToLower() == "true");
             }
             catch (Exception e)
             {
@@ -1026,7 +1023,7 @@ namespace SyvaBex.Cloud.REST
             ClearLastError();
             try {
                 var ret = new List<CloudStation>();
-                var table = ExportTableSync("EnumStations", (Parameter[])null);
+                var table = ExportTableSync("EnumStations", null);
                 if (!table.IsValid)
                 {
                     return ret.ToArray();
@@ -1067,9 +1064,9 @@ namespace SyvaBex.Cloud.REST
             }
         }
 
-        bool InitFunctions(Dictionary<string, CloudFunction> dict, string fName)
+        bool InitFunctions(Dictionary<string, CloudFunction> dict, string enumFunctionName)
         {
-            var list = GetFunctions(fName);
+            var list = GetFunctions(enumFunctionName);
             if (list == null)
             {
                 return false;
@@ -1111,11 +1108,11 @@ namespace SyvaBex.Cloud.REST
             return ret.ToArray();
         }
 
-        CloudFunction[] GetFunctions(string f)
+        CloudFunction[] GetFunctions(string enumFunctionName)
         {
             ClearLastError();
             try {
-                var table = ExportTableSync(f, (Parameter[])null);
+                var table = ExportTableSync(enumFunctionName, null);
                 if (!table.IsValid)
                 {
                     return null;
