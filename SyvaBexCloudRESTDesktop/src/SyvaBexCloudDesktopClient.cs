@@ -8,7 +8,7 @@ namespace SyvaBex.Cloud.REST.Desktop
     /// <summary>
     /// An extensions of the SyvaBex.Cloud.REST.SyvaBexCloudClient for Microsoft desktop application
     /// It provides the Syncronous (blocking) Export to DataTable from the selected Function (CloudFunction)
-    /// DOES NOT REQUIRE Microsoft.Win>>32 library reference but reference to System.Data is required
+    /// DOES NOT REQUIRE Microsoft.Win32 library reference but reference to System.Data is required
     /// </summary>
     public class SyvaBexCloudDesktopClient : SyvaBexCloudClient
     {
@@ -20,7 +20,7 @@ namespace SyvaBex.Cloud.REST.Desktop
 
         /// <summary>
         /// Convert the REST response (SyvaBex.Cloud.REST.Table) 
-        /// to the Microsoft defined in the Sistem.Data name space DataTable 
+        /// to the Microsoft defined in the System.Data name space DataTable 
         /// </summary>
         /// <param name="t">the SyvaBex Cloud Table</param>
         /// <returns>A Microsoft Data table</returns>
@@ -79,23 +79,22 @@ namespace SyvaBex.Cloud.REST.Desktop
             ClearLastError();
             // Null parameters stay as null arrays, so the name/value overload receives null for
             // both rather than empty arrays.
-            string[] sP = null, aP = null;
+            string[] parameterNames = null, parameterValues = null;
             if (parameters != null)
             {
-                sP = new string[parameters.Length];
-                aP = new string[parameters.Length];
+                parameterNames = new string[parameters.Length];
+                parameterValues = new string[parameters.Length];
                 // Names and values are copied by index, keeping each name paired with its value at
                 // the same position.
-                for (int i = 0; i < sP.Length; i++)
+                for (int i = 0; i < parameterNames.Length; i++)
                 {
-                    sP[i] = parameters[i].Name;
-                    aP[i] = parameters[i].StringValue;
+                    parameterNames[i] = parameters[i].Name;
+                    parameterValues[i] = parameters[i].StringValue;
                 }
             }
             // The name/value overload clears the last error again; no call runs between the two
             // clears.
-            DataTable dT = ExportDataTableSync(functionName, sP, aP);
-            return dT;
+            return ExportDataTableSync(functionName, parameterNames, parameterValues);
         }
 
         /// <summary>
